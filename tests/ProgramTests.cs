@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using Xunit;
+
+namespace ZenneNo.Tests
+{
+    // One class, so its tests run one after another: some of them capture the console.
+    public class ProgramTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "zenneno-" + Guid.NewGuid().ToString("N"));
+
+        public ProgramTests() { Directory.CreateDirectory(root); }
+
+        public void Dispose() { Directory.Delete(root, true); }
+
+        // Starts the program as a user does, with the words typed on the command line.
+        static string Run(params string[] args)
+        {
+            var output = new StringWriter();
+            var before = Console.Out;
+            Console.SetOut(output);
+            try { Assembly.Load("ZenneNo").EntryPoint.Invoke(null, new object[] { args }); }
+            finally { Console.SetOut(before); }
+            return output.ToString();
+        }
+
+        string MakeFolder(params (string name, string text)[] files)
+        {
+            string dir = Path.Combine(root, "runs");
+            Directory.CreateDirectory(dir);
+            foreach (var (name, text) in files)
+                File.WriteAllText(Path.Combine(dir, name), text);
+            return dir;
+        }
+
+        static IWorkbook Open(string path)
+        {
+            using var fs = File.OpenRead(path);
+            return new HSSFWorkbook(fs);
+        }
+
+        static string[] Cells(IRow row) => row.Cells.Select(c => c.StringCellValue).ToArray();
+
+        [Fact]
+        public void MergeCSVs_writes_a_sheet_per_file_and_replaces_an_earlier_workbook()
+        {
+            string dir = MakeFolder(("first.csv", "a,b,c\n1,\"x,y\",3\n"), ("second.csv", "h\n"));
+            File.WriteAllText(dir + ".xls", "an earlier workbook");
+
+            Run("MergeCSVs", dir);
+
+            using var workbook = Open(dir + ".xls");
+            Assert.Equal(2, workbook.NumberOfSheets);
+            Assert.Equal("first", workbook.GetSheetName(0));
+            var first = workbook.GetSheet("first");
+            Assert.Equal(new[] { "a", "b", "c" }, Cells(first.GetRow(0)));
+            Assert.Equal(new[] { "1", "\"x", "y\"", "3" }, Cells(first.GetRow(1)));
+            Assert.Equal(new[] { "h" }, Cells(workbook.GetSheet("second").GetRow(0)));
+        }
+
+        [Fact]
+        public void Nothing_is_written_without_csv_files_or_without_arguments()
+        {
+            string dir = MakeFolder(("notes.txt", "not a csv"));
+
+            Run("MergeCSVs", dir);
+
+            Assert.False(File.Exists(dir + ".xls"));
+            Assert.Equal("Robin: Please enter path!", Run().Trim());
+        }
+    }
+}
