@@ -106,7 +106,7 @@ namespace ZenneNo
                     }
                 }
             }
-            var fs = new FileStream(dir + "\\" + sheet.SheetName + ".csv", FileMode.Create, FileAccess.ReadWrite);
+            var fs = new FileStream(Path.Combine(dir, sheet.SheetName + ".csv"), FileMode.Create, FileAccess.ReadWrite);
             StreamWriter sw = new StreamWriter(fs, Encoding.Default);
             sw.Write(content);
             sw.Close();

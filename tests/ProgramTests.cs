@@ -72,5 +72,24 @@ namespace ZenneNo.Tests
             Assert.False(File.Exists(dir + ".xls"));
             Assert.Equal("Robin: Please enter path!", Run().Trim());
         }
+
+        [Fact]
+        public void DismantleExcelToCSVs_writes_one_or_every_sheet_beside_the_workbook()
+        {
+            string firstText = "a,b,c\n1,\"x,y\",3\n";
+            string dir = MakeFolder(("first.csv", firstText), ("second.csv", "h1,h2\n"));
+            Run("MergeCSVs", dir);
+            Directory.Delete(dir, true);
+
+            Run("DismantleExcelToCSVs", dir + ".xls", "first");
+
+            Assert.Equal(new[] { "first.csv" }, Directory.GetFiles(root, "*.csv").Select(Path.GetFileName));
+            Assert.Equal(firstText, File.ReadAllText(Path.Combine(root, "first.csv")));
+
+            Run("DismantleExcelToCSVs", dir + ".xls", "");
+
+            Assert.Equal("h1,h2\n", File.ReadAllText(Path.Combine(root, "second.csv")));
+            Assert.Equal(2, Directory.GetFiles(root, "*.csv").Length);
+        }
     }
 }
