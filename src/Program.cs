@@ -70,7 +70,7 @@ namespace ZenneNo
                     if (num_row >= Math.Min(ExcelRow, SpreadsheetVersion.EXCEL97.MaxRows))
                     {
                         sheet = workbook.CreateSheet(sheet_name + "_" + current_sheet_index);
-                        num_row = sheet.LastRowNum + 1;
+                        num_row = 0;
                         current_sheet_index++;
                     }
                 }

@@ -63,6 +63,24 @@ namespace ZenneNo.Tests
         }
 
         [Fact]
+        public void MergeCSVs_continues_a_long_file_on_a_numbered_sheet()
+        {
+            int lines = 65540;
+            string dir = MakeFolder(("data.csv", string.Concat(Enumerable.Range(1, lines).Select(i => i + ",v" + i + "\n"))));
+
+            Run("MergeCSVs", dir);
+
+            using var workbook = Open(dir + ".xls");
+            var data = workbook.GetSheet("data");
+            var rest = workbook.GetSheet("data_2");
+            Assert.Equal(65536, data.PhysicalNumberOfRows);
+            Assert.Equal(new[] { "65536", "v65536" }, Cells(data.GetRow(65535)));
+            Assert.Equal(new[] { "65537", "v65537" }, Cells(rest.GetRow(0)));
+            Assert.Equal(lines - 65536, rest.PhysicalNumberOfRows);
+            Assert.Equal(lines.ToString(), rest.GetRow(rest.LastRowNum).GetCell(0).StringCellValue);
+        }
+
+        [Fact]
         public void Nothing_is_written_without_csv_files_or_without_arguments()
         {
             string dir = MakeFolder(("notes.txt", "not a csv"));
