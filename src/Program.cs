@@ -101,8 +101,8 @@ namespace ZenneNo
                     {
                         // Commas go between cells, and a newline follows the last cell of each
                         // row.
-                        if (colIdx != row.LastCellNum - 1) content += row.GetCell(colIdx).ToString() + ",";
-                        else content += row.GetCell(colIdx).ToString() + "\n";
+                        if (colIdx != row.LastCellNum - 1) content += row.GetCell(colIdx)?.ToString() + ",";
+                        else content += row.GetCell(colIdx)?.ToString() + "\n";
                     }
                 }
             }
@@ -116,7 +116,7 @@ namespace ZenneNo
             // The CSV files go into the folder that contains the workbook.
             string folder = Path.GetDirectoryName(rundir);
             IWorkbook workbook = null;
-            FileStream fs = new FileStream(rundir, FileMode.Open, FileAccess.Read);
+            using FileStream fs = new FileStream(rundir, FileMode.Open, FileAccess.Read);
             workbook = new HSSFWorkbook(fs);
 
             ISheet sheet;
@@ -124,7 +124,10 @@ namespace ZenneNo
             if (!string.IsNullOrEmpty(export_sheet_name))
             {
                 sheet = workbook.GetSheet(export_sheet_name);
-                ReadSheetData(ref sheet, folder);
+                if (sheet == null)
+                    Console.WriteLine("Robin: No sheet named " + export_sheet_name);
+                else
+                    ReadSheetData(ref sheet, folder);
             }
             else
             {

@@ -108,6 +108,20 @@ namespace ZenneNo.Tests
 
             Assert.Equal("h1,h2\n", File.ReadAllText(Path.Combine(root, "second.csv")));
             Assert.Equal(2, Directory.GetFiles(root, "*.csv").Length);
+
+            // A row with no cell between two used ones, as other programs write it.
+            using (var gaps = new HSSFWorkbook())
+            {
+                var row = gaps.CreateSheet("gaps").CreateRow(0);
+                row.CreateCell(0).SetCellValue("a");
+                row.CreateCell(2).SetCellValue("c");
+                using var fs = File.Create(Path.Combine(root, "gaps.xls"));
+                gaps.Write(fs);
+            }
+
+            Run("DismantleExcelToCSVs", Path.Combine(root, "gaps.xls"), "gaps");
+
+            Assert.Equal("a,,c\n", File.ReadAllText(Path.Combine(root, "gaps.csv")));
         }
     }
 }
