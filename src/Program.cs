@@ -88,7 +88,7 @@ namespace ZenneNo
         /// </summary>
         static void ReadSheetData(ref ISheet sheet, string dir)
         {
-            string content = "";
+            StringBuilder content = new StringBuilder();
             IRow row;
             int rowIdx = 0;
             int colIdx = 0;
@@ -101,8 +101,8 @@ namespace ZenneNo
                     {
                         // Commas go between cells, and a newline follows the last cell of each
                         // row.
-                        if (colIdx != row.LastCellNum - 1) content += row.GetCell(colIdx)?.ToString() + ",";
-                        else content += row.GetCell(colIdx)?.ToString() + "\n";
+                        if (colIdx != row.LastCellNum - 1) content.Append(row.GetCell(colIdx)?.ToString() + ",");
+                        else content.Append(row.GetCell(colIdx)?.ToString() + "\n");
                     }
                 }
             }
