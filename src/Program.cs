@@ -5,6 +5,7 @@ using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 
@@ -50,7 +51,7 @@ namespace ZenneNo
                 sheet_name = fis[fidx].Name;
                 // Drop the 4-character ".csv" extension to get the sheet name.
                 sheet_name = sheet_name.Substring(0, sheet_name.Length - 4);
-                sheet = workbook.CreateSheet(sheet_name);
+                sheet = workbook.CreateSheet(WorkbookUtil.CreateSafeSheetName(sheet_name));
                 // Read in the system's ANSI code page. The export below writes with the same
                 // encoding.
                 sr = new StreamReader(fis[fidx].FullName, Encoding.Default);
@@ -69,7 +70,9 @@ namespace ZenneNo
                     // named "name_2", then "name_3", and so on.
                     if (num_row >= Math.Min(ExcelRow, SpreadsheetVersion.EXCEL97.MaxRows))
                     {
-                        sheet = workbook.CreateSheet(sheet_name + "_" + current_sheet_index);
+                        // A sheet name holds at most 31 characters: the file's part is cut so "_N" still fits.
+                        string suffix = "_" + current_sheet_index;
+                        sheet = workbook.CreateSheet(WorkbookUtil.CreateSafeSheetName(sheet_name.Substring(0, Math.Min(sheet_name.Length, 31 - suffix.Length)) + suffix));
                         num_row = 0;
                         current_sheet_index++;
                     }

@@ -48,31 +48,33 @@ namespace ZenneNo.Tests
         [Fact]
         public void MergeCSVs_writes_a_sheet_per_file_and_replaces_an_earlier_workbook()
         {
-            string dir = MakeFolder(("first.csv", "a,b,c\n1,\"x,y\",3\n"), ("second.csv", "h\n"));
+            string dir = MakeFolder(("first.csv", "a,b,c\n1,\"x,y\",3\n"), ("second.csv", "h\n"), ("monthly_sales_report_for_region_north_2024.csv", "n\n"));
             File.WriteAllText(dir + ".xls", "an earlier workbook");
 
             Run("MergeCSVs", dir);
 
             using var workbook = Open(dir + ".xls");
-            Assert.Equal(2, workbook.NumberOfSheets);
+            Assert.Equal(3, workbook.NumberOfSheets);
             Assert.Equal("first", workbook.GetSheetName(0));
             var first = workbook.GetSheet("first");
             Assert.Equal(new[] { "a", "b", "c" }, Cells(first.GetRow(0)));
             Assert.Equal(new[] { "1", "\"x", "y\"", "3" }, Cells(first.GetRow(1)));
             Assert.Equal(new[] { "h" }, Cells(workbook.GetSheet("second").GetRow(0)));
+            // A sheet name holds at most 31 characters.
+            Assert.Equal(new[] { "n" }, Cells(workbook.GetSheet("monthly_sales_report_for_region").GetRow(0)));
         }
 
         [Fact]
         public void MergeCSVs_continues_a_long_file_on_a_numbered_sheet()
         {
             int lines = 65540;
-            string dir = MakeFolder(("data.csv", string.Concat(Enumerable.Range(1, lines).Select(i => i + ",v" + i + "\n"))));
+            string dir = MakeFolder(("inventory_snapshot_of_the_main_warehouse.csv", string.Concat(Enumerable.Range(1, lines).Select(i => i + ",v" + i + "\n"))));
 
             Run("MergeCSVs", dir);
 
             using var workbook = Open(dir + ".xls");
-            var data = workbook.GetSheet("data");
-            var rest = workbook.GetSheet("data_2");
+            var data = workbook.GetSheet("inventory_snapshot_of_the_main_");
+            var rest = workbook.GetSheet("inventory_snapshot_of_the_mai_2");
             Assert.Equal(65536, data.PhysicalNumberOfRows);
             Assert.Equal(new[] { "65536", "v65536" }, Cells(data.GetRow(65535)));
             Assert.Equal(new[] { "65537", "v65537" }, Cells(rest.GetRow(0)));
