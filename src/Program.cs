@@ -114,12 +114,12 @@ namespace ZenneNo
             sw.Write(content);
             sw.Close();
         }
-        static void DismantleExcelToCSVs(string rundir, string export_sheet_name)
+        static void DismantleExcelToCSVs(string workbook_path, string export_sheet_name)
         {
             // The CSV files go into the folder that contains the workbook.
-            string folder = Path.GetDirectoryName(rundir);
+            string folder = Path.GetDirectoryName(workbook_path);
             IWorkbook workbook = null;
-            using FileStream fs = new FileStream(rundir, FileMode.Open, FileAccess.Read);
+            using FileStream fs = new FileStream(workbook_path, FileMode.Open, FileAccess.Read);
             workbook = new HSSFWorkbook(fs);
 
             ISheet sheet;
