@@ -152,10 +152,10 @@ namespace ZenneNo
             else
             {
                 // Usage is "MergeCSVs <folder>" or "DismantleExcelToCSVs <workbook> <sheet>".
-                if (args[0].ToString() == "MergeCSVs")
-                    MergeCSVs(args[1].ToString());
-                else if (args[0].ToString() == "DismantleExcelToCSVs")
-                    DismantleExcelToCSVs(args[1].ToString(), args[2].ToString());
+                if (args[0] == "MergeCSVs")
+                    MergeCSVs(args[1]);
+                else if (args[0] == "DismantleExcelToCSVs")
+                    DismantleExcelToCSVs(args[1], args[2]);
             }
         }
     }
